@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -9,48 +10,25 @@ using Xunit;
 namespace EvnoBex.Tests
 {
     /// <summary>
-    /// Puts in place what the uninstaller removes, runs its Main as the exe does and answers its
-    /// message boxes; Dispose removes whatever is left.
+    /// Starts from a real install with every option, adds the browser bridge's key and JSON file
+    /// and a process under the app's name, then runs the uninstaller's Main as the exe does.
     /// </summary>
     public class UninstallerTests : IDisposable
     {
-        const string RunKey = "Software\\Microsoft\\Windows\\CurrentVersion\\Run";
-        const string UninstallKey = "Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\QUASATRO";
-        const string NativeKey = "Software\\Mozilla\\NativeMessagingHosts\\wdmff.native_host";
-
-        readonly string desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
-        readonly string bridgeDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".quasatro");
-        readonly string batPath = Path.Combine(Path.GetTempPath(), "quasatro_uninstall.bat");
-        readonly List<string> madeDirs = new List<string>(), madeKeys = new List<string>();
-        readonly string shortcut, json;
+        readonly Sandbox sandbox = new Sandbox();
+        readonly Process app;
 
         public UninstallerTests()
         {
-            shortcut = Path.Combine(MakeDir(desktop), "QUASATRO.lnk");
-            json = Path.Combine(MakeDir(bridgeDir), "quasatro_chrome.native_host.json");
-            File.WriteAllText(shortcut, "");
-            File.WriteAllText(json, "{}");
-            using (RegistryKey key = MakeKey(RunKey)) key.SetValue("QUASATRO", "\"QUASATRO.exe\"");
-            using (RegistryKey key = MakeKey(UninstallKey)) key.SetValue("DisplayName", "QUASATRO");
-            using (RegistryKey key = MakeKey(NativeKey)) key.SetValue("", json);
-        }
-
-        /// <summary>Remembers the outermost key of the path that is not there yet, to delete it after.</summary>
-        RegistryKey MakeKey(string name)
-        {
-            string[] parts = name.Split('\\');
-            for (int i = 1; i <= parts.Length; i++)
-            {
-                string outer = string.Join("\\", parts, 0, i);
-                if (!HasKey(outer)) { madeKeys.Add(outer); break; }
-            }
-            return Registry.CurrentUser.CreateSubKey(name);
-        }
-
-        string MakeDir(string dir)
-        {
-            if (!Directory.Exists(dir)) { Directory.CreateDirectory(dir); madeDirs.Add(dir); }
-            return dir;
+            InstallerLogic.PerformInstall(sandbox.InstallDir, true, true, true, false, "fr", (pct, status) => { });
+            Directory.CreateDirectory(Path.GetDirectoryName(sandbox.Json));
+            File.WriteAllText(sandbox.Json, "{}");
+            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(Sandbox.NativeKey)) key.SetValue("", sandbox.Json);
+            // Mono names a managed exe's process after its runtime, so a copy of sleep under the app's name
+            // stands for the running app.
+            string appCopy = Path.Combine(sandbox.InstallDir, "QUASATRO");
+            File.Copy("/bin/sleep", appCopy);
+            app = Process.Start(appCopy, "60");
         }
 
         static List<string> RunUninstaller(params DialogResult[] answers)
@@ -59,29 +37,24 @@ namespace EvnoBex.Tests
             return Dialogs.Answer(() => main.Invoke(null, null), answers);
         }
 
-        static bool HasRunValue()
+        /// <summary>The app's process, the Run value, the Uninstall and bridge keys, the shortcuts and the JSON file.</summary>
+        bool[] WhatIsLeft()
         {
-            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(RunKey)) return key?.GetValue("QUASATRO") != null;
-        }
-
-        static bool HasKey(string name)
-        {
-            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(name)) return key != null;
+            return new[] {
+                !app.HasExited, Sandbox.Value(Sandbox.RunKey, "QUASATRO") != null, Sandbox.HasKey(Sandbox.UninstallKey), Sandbox.HasKey(Sandbox.NativeKey),
+                File.Exists(sandbox.DesktopShortcut), Directory.Exists(sandbox.StartMenuDir), File.Exists(sandbox.Json)
+            };
         }
 
         [Fact]
-        public void YesRemovesEverythingAndWritesTheFolderRemovalScript()
+        public void YesStopsTheAppRemovesWhatSetupWroteAndWritesTheFolderRemovalScript()
         {
             var captions = RunUninstaller(DialogResult.Yes, DialogResult.OK);
 
             Assert.Equal(new[] { "Désinstallation de QUASATRO", "Désinstallation terminée" }, captions);
-            Assert.False(HasRunValue());
-            Assert.False(HasKey(UninstallKey));
-            Assert.False(HasKey(NativeKey));
-            Assert.False(File.Exists(shortcut));
-            Assert.False(File.Exists(json));
+            Assert.Equal(new bool[7], WhatIsLeft());
             string appDir = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\', '/');
-            Assert.Contains("rmdir /s /q \"" + appDir + "\"", File.ReadAllText(batPath));
+            Assert.Contains("rmdir /s /q \"" + appDir + "\"", File.ReadAllText(sandbox.BatPath));
         }
 
         [Fact]
@@ -90,19 +63,14 @@ namespace EvnoBex.Tests
             var captions = RunUninstaller(DialogResult.No);
 
             Assert.Equal(new[] { "Désinstallation de QUASATRO" }, captions);
-            Assert.True(HasRunValue());
-            Assert.True(HasKey(UninstallKey));
-            Assert.True(HasKey(NativeKey));
-            Assert.True(File.Exists(shortcut));
-            Assert.True(File.Exists(json));
+            Assert.Equal(Enumerable.Repeat(true, 7), WhatIsLeft());
         }
 
         public void Dispose()
         {
-            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(RunKey, true)) key?.DeleteValue("QUASATRO", false);
-            foreach (string key in new[] { UninstallKey, NativeKey }.Concat(madeKeys)) Registry.CurrentUser.DeleteSubKeyTree(key, false);
-            foreach (string file in new[] { shortcut, json, batPath }) File.Delete(file);
-            foreach (string dir in madeDirs) Directory.Delete(dir, true);
+            if (!app.HasExited) app.Kill();
+            app.WaitForExit();
+            sandbox.Dispose();
         }
     }
 }
