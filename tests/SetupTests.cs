@@ -70,11 +70,12 @@ namespace EvnoBex.Tests
             Click("btnNext");
         }
 
-        /// <summary>Clicks Install and runs the wizard's messages until the install task has returned.</summary>
+        /// <summary>Clicks Install and runs the wizard's messages until it has succeeded or brought Cancel back, and a little after.</summary>
         void Install()
         {
             Click("btnNext");
-            for (int i = 0; i < 1000 && !Control<Button>("btnNext").Enabled; i++) { Application.DoEvents(); Thread.Sleep(10); }
+            for (int i = 0; i < 1000 && !Control<Button>("btnNext").Enabled && !Control<Button>("btnCancel").Visible; i++) { Application.DoEvents(); Thread.Sleep(10); }
+            for (int i = 0; i < 20; i++) { Application.DoEvents(); Thread.Sleep(10); }
         }
 
         static string CommandLine(Process p)
@@ -150,7 +151,7 @@ namespace EvnoBex.Tests
         }
 
         [Fact]
-        public void AFailedInstallShowsItsMessageAndBringsCancelBack()
+        public void AFailedInstallShowsItsMessageAndBringsCancelBackWithoutFinish()
         {
             ToOptions();
             Directory.CreateDirectory(sandbox.InstallDir);
@@ -159,6 +160,8 @@ namespace EvnoBex.Tests
 
             Assert.Equal(new[] { "Erreur" }, Dialogs.Answer(Install, DialogResult.OK));
             Assert.True(Control<Button>("btnCancel").Visible);
+            Assert.False(Control<Button>("btnNext").Enabled);
+            Assert.False(Control<CheckBox>("chkLaunchFinish").Visible);
         }
 
         public void Dispose()

@@ -252,7 +252,7 @@ namespace EvnoBex
             panelInstall.Controls.Add(lblStatus);
             progressBar = new ProgressBar { Location = new Point(25, 145), Width = 555, Height = 24, Minimum = 0, Maximum = 100, Value = 0 };
             panelInstall.Controls.Add(progressBar);
-            // Hidden while installing. It is shown only once the install task has returned.
+            // Hidden while installing. It is shown only once the install has succeeded.
             chkLaunchFinish = new CheckBox { Location = new Point(25, 185), AutoSize = true, Checked = true, Font = new Font("Segoe UI", 9.5F, FontStyle.Bold), ForeColor = Color.FromArgb(26, 35, 126), Visible = false };
             panelInstall.Controls.Add(chkLaunchFinish);
 
@@ -325,7 +325,7 @@ namespace EvnoBex
             else if (step == 3)
             {
                 // During the install, Back and Next are disabled and Cancel is hidden.
-                // BtnNext_Click enables Next again once the install task has returned.
+                // BtnNext_Click enables Next again once the install has succeeded.
                 btnBack.Enabled = false;
                 btnNext.Enabled = false;
                 btnNext.Text = SetupI18n.Get("BTN_FINISH");
@@ -364,6 +364,7 @@ namespace EvnoBex
                 bool launch = chkLaunch.Checked;
                 // The language is captured together with the options and passed to the install.
                 string chosenLang = SetupI18n.CurrentLanguage;
+                bool failed = false;
 
                 await System.Threading.Tasks.Task.Run(() => {
                     try
@@ -383,13 +384,15 @@ namespace EvnoBex
                     catch (Exception ex)
                     {
                         // The message box is shown on the UI thread. Cancel becomes visible again
-                        // because step 3 hid it.
+                        // because step 3 hid it, and stays the only way out: Finish stays disabled.
+                        failed = true;
                         Invoke(new Action(() => {
                             MessageBox.Show(SetupI18n.Get("ERR_INSTALL_MSG") + ex.Message, SetupI18n.Get("ERR_TITLE_ERROR"), MessageBoxButtons.OK, MessageBoxIcon.Error);
                             btnCancel.Visible = true;
                         }));
                     }
                 });
+                if (failed) return;
 
                 lblFinishedHeader.Text = SetupI18n.Get("STEP3_FINISHED_HEADER");
                 lblFinishedDesc.Text = SetupI18n.Get("STEP3_FINISHED_DESC");
