@@ -12,7 +12,10 @@ namespace EvnoBex.Tests
     /// </summary>
     static class Dialogs
     {
-        public static List<string> Answer(Action call, params DialogResult[] answers)
+        public static List<string> Answer(Action call, params DialogResult[] answers) => Answer(call, box => { }, answers);
+
+        /// <summary>The same, calling seen with each box while it is still open.</summary>
+        public static List<string> Answer(Action call, Action<Form> seen, params DialogResult[] answers)
         {
             var captions = new List<string>();
             var open = Application.OpenForms.Cast<Form>().ToList();
@@ -30,6 +33,7 @@ namespace EvnoBex.Tests
                     open.Add(box);
                     box.Invoke(new Action(() => {
                         captions.Add(box.Text);
+                        seen(box);
                         box.DialogResult = answer;
                     }));
                 }

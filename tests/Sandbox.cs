@@ -16,7 +16,7 @@ namespace EvnoBex.Tests
         public const string UninstallKey = "Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\QUASATRO";
         public const string NativeKey = "Software\\Mozilla\\NativeMessagingHosts\\wdmff.native_host";
 
-        public readonly string InstallDir = Path.Combine(Path.GetTempPath(), "evnobex-" + Guid.NewGuid().ToString("N"));
+        public readonly string InstallDir = Path.Combine(Path.GetTempPath(), "évnobex-" + Guid.NewGuid().ToString("N"));
         public readonly string DesktopShortcut = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "QUASATRO.lnk");
         public readonly string StartMenuDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.StartMenu), "Programs\\QUASATRO");
         public readonly string Json = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".quasatro", "quasatro_chrome.native_host.json");

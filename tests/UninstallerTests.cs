@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Text;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
@@ -31,10 +34,18 @@ namespace EvnoBex.Tests
             app = Process.Start(appCopy, "60");
         }
 
-        static List<string> RunUninstaller(params DialogResult[] answers)
+        /// <summary>
+        /// Runs Main as the exe in the install folder does: Mono reads BaseDirectory from the
+        /// domain's setup, which points at that folder for the run.
+        /// </summary>
+        List<string> RunUninstaller(Action<Form> seen, params DialogResult[] answers)
         {
             var main = Type.GetType("EvnoBex.Uninstaller, Uninstaller").Assembly.EntryPoint;
-            return Dialogs.Answer(() => main.Invoke(null, null), answers);
+            var setup = (AppDomainSetup)typeof(AppDomain).GetProperty("SetupInformationNoCopy", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(AppDomain.CurrentDomain);
+            string testBase = setup.ApplicationBase;
+            setup.ApplicationBase = sandbox.InstallDir + "/";
+            try { return Dialogs.Answer(() => main.Invoke(null, null), seen, answers); }
+            finally { setup.ApplicationBase = testBase; }
         }
 
         /// <summary>The app's process, the Run value, the Uninstall and bridge keys, the shortcuts and the JSON file.</summary>
@@ -49,18 +60,22 @@ namespace EvnoBex.Tests
         [Fact]
         public void YesStopsTheAppRemovesWhatSetupWroteAndWritesTheFolderRemovalScript()
         {
-            var captions = RunUninstaller(DialogResult.Yes, DialogResult.OK);
+            File.Delete(sandbox.BatPath);
+            bool scriptBeforeDone = false;
+            var captions = RunUninstaller(box => scriptBeforeDone |= File.Exists(sandbox.BatPath), DialogResult.Yes, DialogResult.OK);
 
             Assert.Equal(new[] { "Désinstallation de QUASATRO", "Désinstallation terminée" }, captions);
             Assert.Equal(new bool[7], WhatIsLeft());
-            string appDir = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\', '/');
-            Assert.Contains("rmdir /s /q \"" + appDir + "\"", File.ReadAllText(sandbox.BatPath));
+            // The script starts only once the message is closed, and is read in the OEM code page as cmd reads it.
+            Assert.False(scriptBeforeDone);
+            var oem = Encoding.GetEncoding(CultureInfo.CurrentCulture.TextInfo.OEMCodePage);
+            Assert.Contains("rmdir /s /q \"" + sandbox.InstallDir + "\"", File.ReadAllText(sandbox.BatPath, oem));
         }
 
         [Fact]
         public void NoLeavesEverything()
         {
-            var captions = RunUninstaller(DialogResult.No);
+            var captions = RunUninstaller(box => { }, DialogResult.No);
 
             Assert.Equal(new[] { "Désinstallation de QUASATRO" }, captions);
             Assert.Equal(Enumerable.Repeat(true, 7), WhatIsLeft());

@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
+using System.Text;
 using System.Windows.Forms;
 using Microsoft.Win32;
 
@@ -73,6 +75,10 @@ namespace EvnoBex
                 }
             } catch { }
 
+            // The success message is shown before the script starts, so the script's delay begins
+            // only as this process is about to exit and free its executable.
+            MessageBox.Show("QUASATRO (Web Download Manager) a été désinstallé avec succès de votre système.", "Désinstallation terminée", MessageBoxButtons.OK, MessageBoxIcon.Information);
+
             // Supprimer le dossier de l'application via un batch asynchrone
             try {
                 string batPath = Path.Combine(Path.GetTempPath(), "quasatro_uninstall.bat");
@@ -90,19 +96,21 @@ rmdir /s /q ""{batDir}""
 if exist ""{batDir}"" (ping 127.0.0.1 -n 4 > nul & rmdir /s /q ""{batDir}"")
 del ""%~f0""
 ";
-                File.WriteAllText(batPath, batContent);
+                // cmd reads a batch file in the console's OEM code page, so the script is written in
+                // it, which keeps accented letters of the install path.
+                File.WriteAllText(batPath, batContent, Encoding.GetEncoding(CultureInfo.CurrentCulture.TextInfo.OEMCodePage));
 
                 ProcessStartInfo psi = new ProcessStartInfo {
                     FileName = batPath,
+                    // cmd starts outside the install folder, which it could not remove while in it.
+                    WorkingDirectory = Path.GetTempPath(),
                     CreateNoWindow = true,
                     UseShellExecute = false
                 };
-                // The process is not awaited. The success message below appears no matter whether
+                // The process is not awaited. The success message above appeared no matter whether
                 // the script starts or the folder is actually removed.
                 Process.Start(psi);
             } catch { }
-
-            MessageBox.Show("QUASATRO (Web Download Manager) a été désinstallé avec succès de votre système.", "Désinstallation terminée", MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
 
         private static void StopAllQUASATROProcesses(string appDir)
