@@ -376,7 +376,7 @@ namespace EvnoBex
                                 // ProgressBar.Value throws outside Minimum..Maximum (0..100), so
                                 // the reported percentage is clamped first: 120 becomes 100 and -5
                                 // becomes 0.
-                                progressBar.Value = Math.Min(100, Math.Max(0, pct));
+                                progressBar.Value = Math.Min(progressBar.Maximum, Math.Max(progressBar.Minimum, pct));
                                 lblStatus.Text = status;
                             }));
                         });
